@@ -103,9 +103,9 @@ namespace Galromex.Integration.Renrorix
             // u suprotnom ostaje kao sto je podeseno u config fajlu
 
             //SuperKartica
-            SuperKarticaHelperUtil.IWebConfigurator skWC = new SuperKarticaHelperUtil.WebConfiguratorSuperCard(
-                new SuperKarticaHelperUtil.WebConfiguratorSuperCard().Concatenate(ds.Tables[1])
-              , new SuperKarticaHelperUtil.WebConfiguratorSuperCard().Concatenate(ds.Tables[2])
+            IWebConfigurator skWC = new WebConfiguratorSuperCard(
+                new WebConfiguratorSuperCard().Concatenate(ds.Tables[1])
+              , new WebConfiguratorSuperCard().Concatenate(ds.Tables[2])
               , true //sucess je true ovde jer je vec ostvaren u pozivu
             );
 
