@@ -20,7 +20,7 @@ namespace Galromex.Integration.Renrorix.Tests
     {
         private readonly TdsServer database;
 
-        public StandIns(Action<DataSet> change = null, bool apiRunning = true)
+        public StandIns(Action<DataSet> change = null, bool apiRunning = true, bool readable = true)
         {
             Folder = Path.Combine(Path.GetTempPath(), "renrorix-tests", Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(Folder);
@@ -28,6 +28,10 @@ namespace Galromex.Integration.Renrorix.Tests
             DataSet data = Sample();
             change?.Invoke(data);
             data.WriteXml(DataFile, XmlWriteMode.WriteSchema);
+            if (!readable)
+            {
+                File.WriteAllText(DataFile, "not a data set");
+            }
             database = new TdsServer(DataFile);
             DatabasePort = database.Start(0);
             Api = new ApiServer(Path.Combine(Folder, "journal.jsonl"));
