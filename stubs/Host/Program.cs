@@ -10,15 +10,6 @@ using log4net.Config;
 
 namespace ServiceHost
 {
-    public class ServiceInfo : IServiceInfo
-    {
-        public string Execution { get; set; }
-        public string FactoryType { get; set; }
-        public string Name { get; set; }
-        public TimeSpan Period { get; set; }
-        public string Type { get; set; }
-    }
-
     public static class Program
     {
         private static readonly ILog Logger = LogManager.GetLogger(typeof(Program));

@@ -24,6 +24,16 @@ namespace Europos.Commons.ServiceContainer
         string Type { get; }
     }
 
+    /// <summary>What the container knows of a configured service.</summary>
+    public class ServiceInfo : IServiceInfo
+    {
+        public string Execution { get; set; }
+        public string FactoryType { get; set; }
+        public string Name { get; set; }
+        public TimeSpan Period { get; set; }
+        public string Type { get; set; }
+    }
+
     public interface IServiceFactory
     {
         IService Create(IServiceInfo serviceInfo);

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Configuration;
 using System.Data;
 using System.Linq;
+using Europos.Commons.ServiceContainer;
 using Xunit;
 
 namespace Galromex.Integration.Renrorix.Tests
@@ -15,7 +16,7 @@ namespace Galromex.Integration.Renrorix.Tests
         [InlineData("RenrorixReexporter", typeof(RenrorixReexportService))]
         public void Factory_gives_the_service_of_each_name_and_copies_the_settings(string name, Type expected)
         {
-            StandIns.ServiceInfo info = name == null ? null : new StandIns.ServiceInfo { Name = name };
+            ServiceInfo info = name == null ? null : new ServiceInfo { Name = name };
 
             Assert.IsType(expected, new RenrorixExportServiceFactory().Create(info));
 
@@ -28,7 +29,7 @@ namespace Galromex.Integration.Renrorix.Tests
         [Fact]
         public void Factory_refuses_an_unknown_name()
         {
-            Assert.Throws<NotSupportedException>(() => new RenrorixExportServiceFactory().Create(new StandIns.ServiceInfo { Name = "Other" }));
+            Assert.Throws<NotSupportedException>(() => new RenrorixExportServiceFactory().Create(new ServiceInfo { Name = "Other" }));
         }
 
         [Fact]

@@ -105,14 +105,5 @@ namespace Galromex.Integration.Renrorix.Tests
             Api.Stop();
             Directory.Delete(Folder, true);
         }
-
-        public class ServiceInfo : IServiceInfo
-        {
-            public string Execution { get; set; }
-            public string FactoryType { get; set; }
-            public string Name { get; set; }
-            public TimeSpan Period { get; set; }
-            public string Type { get; set; }
-        }
     }
 }
