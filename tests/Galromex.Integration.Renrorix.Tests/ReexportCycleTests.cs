@@ -48,15 +48,16 @@ namespace Galromex.Integration.Renrorix.Tests
                 Assert.Equal("OFR-12001", (string)standIns.Sent("CANCEL_OFFER_REDEMPTION")["transactionCode"]);
                 Assert.Equal(131, (long)standIns.Sent("CONFIRM_OFFER_REDEMPTION")["offerRedemptionItems"][0]["offerRedemptionItemId"]);
 
+                DataSet sample = StandIns.Sample();
                 DataSet saved = standIns.Saved();
                 for (int id = 1; id <= 11; id++)
                 {
                     Assert.True(Row(saved, id).Field<bool>("Finished"));
-                    Assert.Equal(Row(StandIns.Sample(), id).Field<int>("RetryCount"), Row(saved, id).Field<int>("RetryCount"));
+                    Assert.Equal(Row(sample, id).Field<int>("RetryCount"), Row(saved, id).Field<int>("RetryCount"));
                 }
                 Assert.Equal("OK", Row(saved, 4).Field<string>("Payload2"));
                 Assert.Equal("OFFLINE", Row(saved, 1).Field<string>("Payload2"));
-                Assert.Equal(Row(StandIns.Sample(), 12).ItemArray, Row(saved, 12).ItemArray);
+                Assert.Equal(Row(sample, 12).ItemArray, Row(saved, 12).ItemArray);
             }
         }
 
