@@ -93,8 +93,9 @@ namespace CardApiStandIn
             catch (HttpListenerException)
             {
             }
-            catch (ObjectDisposedException)
+            catch (InvalidOperationException)
             {
+                // Closed between IsListening and GetContext (ObjectDisposedException is one too).
             }
         }
 

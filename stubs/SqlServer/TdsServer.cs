@@ -81,8 +81,9 @@ namespace SqlServerStandIn
             catch (SocketException)
             {
             }
-            catch (ObjectDisposedException)
+            catch (InvalidOperationException)
             {
+                // Stopped before AcceptTcpClient (ObjectDisposedException is one too).
             }
         }
 
