@@ -173,7 +173,7 @@ namespace Galromex.Integration.Renrorix
                                                   street = p.Field<string>("UlicaIBroj"),
                                                   cityName = p.Field<string>("NazivMesta"),
                                                   municipalityName = p.Field<string>("NazivOpstine"),
-                                                  zipCode = p.Field<int>("Ptt").ToString(), //ako je prazno, podesi prazno, bez dodatnih if provera
+                                                  zipCode = p.Field<int?>("Ptt").ToString(), //ako je prazno, podesi prazno, bez dodatnih if provera
                                                   coordinateX = p.Field<long>("CoordinateX"),
                                                   coordinateY = p.Field<long>("CoordinateY")
                                               },
@@ -304,7 +304,7 @@ namespace Galromex.Integration.Renrorix
                     {
                         sbData.AppendFormat("{0};{1};{2};{3};{4};{5};{6};{7};{8};{9};{10}",
                             dr.Field<string>("CODE"),
-                            dr.Field<string>("NAME").Replace("\n", ""), //ako ima enter, onda manimo
+                            dr.Field<string>("NAME").Replace("\r", "").Replace("\n", ""), //ako ima enter, onda manimo
                             dr.Field<string>("UNIT_CODE"),
                             dr.Field<string>("STAT_UNIT_CODE"),
                             GetStatCoefficient(dr.Field<string>("STAT_UNIT_CODE"), dr.Field<decimal>("STAT_COEFFICIENT"), format),
@@ -319,7 +319,7 @@ namespace Galromex.Integration.Renrorix
                     {
                         sbData.AppendFormat("{0};{1};{2};{3};{4};{5};{6};{7};{8};{9};{10}\r\n",
                             dr.Field<string>("CODE"),
-                            dr.Field<string>("NAME").Replace("\n", ""), //ako ima enter, onda manimo
+                            dr.Field<string>("NAME").Replace("\r", "").Replace("\n", ""), //ako ima enter, onda manimo
                             dr.Field<string>("UNIT_CODE"),
                             dr.Field<string>("STAT_UNIT_CODE"),
                             GetStatCoefficient(dr.Field<string>("STAT_UNIT_CODE"), dr.Field<decimal>("STAT_COEFFICIENT"), format),

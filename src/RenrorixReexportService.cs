@@ -204,7 +204,7 @@ namespace Galromex.Integration.Renrorix
                         SuperKarticaHelperUtil.SuperKarticaHelper.AdditionalSerializationDataOfflineSetTransaction AdditionalSerializationDataOfflineSetTransaction = new SuperKarticaHelperUtil.SuperKarticaHelper.AdditionalSerializationDataOfflineSetTransaction();
                         if (Payload2 != null)
                         {
-                            AdditionalSerializationDataOfflineSetTransaction = (SuperKarticaHelperUtil.SuperKarticaHelper.AdditionalSerializationDataOfflineSetTransaction)SuperKarticaHelperUtil.SuperKarticaHelper.DeserializePayload(Payload, TipOperacije, true);
+                            AdditionalSerializationDataOfflineSetTransaction = (SuperKarticaHelperUtil.SuperKarticaHelper.AdditionalSerializationDataOfflineSetTransaction)SuperKarticaHelperUtil.SuperKarticaHelper.DeserializePayload(Payload2, TipOperacije, true);
                         }
 
                         //SuperKartica

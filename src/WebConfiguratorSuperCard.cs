@@ -177,15 +177,16 @@ namespace Galromex.Integration.Renrorix
         {
             try
             {
-                AesManaged aesAlgorithm = new AesManaged();
+                using AesManaged aesAlgorithm = new AesManaged();
 
                 aesAlgorithm.Key = key;
                 aesAlgorithm.IV = key;
+                using ICryptoTransform transform = aesAlgorithm.CreateEncryptor();
 
                 using (MemoryStream memoyStream = new MemoryStream())
                 {
                     using (CryptoStream cryptoStream = new CryptoStream(
-                        memoyStream, aesAlgorithm.CreateEncryptor(), CryptoStreamMode.Write))
+                        memoyStream, transform, CryptoStreamMode.Write))
                     {
                         byte[] inputBuffer = Encoding.UTF8.GetBytes(dataToEncrypt);
 
@@ -210,18 +211,19 @@ namespace Galromex.Integration.Renrorix
         {
             try
             {
-                AesManaged aesAlgorithm = new AesManaged();
+                using AesManaged aesAlgorithm = new AesManaged();
 
                 //Retrieve encrypted buffer from Base64 encoded string
                 byte[] inputBuffer = Convert.FromBase64String(encryptedString);
 
                 aesAlgorithm.Key = key;
                 aesAlgorithm.IV = key;
+                using ICryptoTransform transform = aesAlgorithm.CreateDecryptor();
 
                 using (MemoryStream memoyStream = new MemoryStream())
                 {
                     using (CryptoStream cryptoStream = new CryptoStream(
-                        memoyStream, aesAlgorithm.CreateDecryptor(), CryptoStreamMode.Write))
+                        memoyStream, transform, CryptoStreamMode.Write))
                     {
                         //Decrypt it!
                         cryptoStream.Write(inputBuffer, 0, inputBuffer.Length);

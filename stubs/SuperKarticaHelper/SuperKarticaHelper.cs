@@ -52,7 +52,6 @@ namespace SuperKarticaHelperUtil
         public class TRANSACTION_ITEM { public string code; public decimal quantity; public decimal amount; }
         public class TRANSACTION { public TRANSACTION_DATA transactionData; public List<TRANSACTION_ITEM> transactionItems; public List<TRANSACTION_ITEM> transactionItemProducts; }
         public class RequestSetTransaction { public TRANSACTION transaction; }
-        [XmlRoot("RequestSetTransaction")]
         public class AdditionalSerializationDataOfflineSetTransaction { public long? Fk_RacunZaglavlje; public decimal? amount; public long? archiveDocumentId; public string currencyCode; public string qr; }
         public class ARCHIVE_DOCUMENT_REQUEST { public string document_id; public string content; }
         public class ARCHIVE_DOCUMENT_RESPONSE { public string document_id; public string transaction_flag; public string transaction_error; public string transaction_text; }

@@ -34,6 +34,7 @@ namespace Galromex.Integration.Renrorix.Tests
                 Assert.Equal("Supermarket", (string)locations[0]["format"]["name"]);
                 Assert.Equal("Gradske", (string)locations[0]["group"]["name"]);
                 Assert.Equal("11000", (string)locations[0]["address"]["zipCode"]);
+                Assert.Equal("", (string)locations[1]["address"]["zipCode"]);
                 Assert.Null(locations[1]["format"]);
                 Assert.Null(locations[1]["group"]);
                 Assert.Equal("NS", (string)locations[1]["region"]["code"]);

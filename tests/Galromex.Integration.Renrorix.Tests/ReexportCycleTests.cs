@@ -56,7 +56,7 @@ namespace Galromex.Integration.Renrorix.Tests
                     Assert.Equal(Row(sample, id).Field<int>("RetryCount"), Row(saved, id).Field<int>("RetryCount"));
                 }
                 Assert.Equal("OK", Row(saved, 4).Field<string>("Payload2"));
-                Assert.Equal("OFFLINE", Row(saved, 1).Field<string>("Payload2"));
+                Assert.Equal(Row(sample, 1).Field<string>("Payload2"), Row(saved, 1).Field<string>("Payload2"));
                 Assert.Equal(Row(sample, 12).ItemArray, Row(saved, 12).ItemArray);
             }
         }
