@@ -33,8 +33,6 @@ namespace SqlServerStandIn
             this.dataFile = dataFile;
         }
 
-        public int Port { get; private set; }
-
         /// <summary>Loads the data file and listens on 127.0.0.1; port 0 takes a free one. Returns the port.</summary>
         public int Start(int port)
         {
@@ -53,9 +51,8 @@ namespace SqlServerStandIn
             }
             listener = new TcpListener(IPAddress.Loopback, port);
             listener.Start();
-            Port = ((IPEndPoint)listener.LocalEndpoint).Port;
             new Thread(Accept) { IsBackground = true }.Start();
-            return Port;
+            return ((IPEndPoint)listener.LocalEndpoint).Port;
         }
 
         public void Stop()

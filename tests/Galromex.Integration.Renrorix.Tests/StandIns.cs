@@ -3,8 +3,6 @@ using System.Configuration;
 using System.Data;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Text.Json.Nodes;
 using CardApiStandIn;
 using Europos.Commons.ServiceContainer;
@@ -35,7 +33,7 @@ namespace Galromex.Integration.Renrorix.Tests
             database = new TdsServer(DataFile);
             DatabasePort = database.Start(0);
             Api = new ApiServer(Path.Combine(Folder, "journal.jsonl"));
-            PointApiAt(apiRunning ? Api.Start(0) : FreePort());
+            PointApiAt(apiRunning ? Api.Start(0) : ApiServer.FreePort());
         }
 
         public string Folder { get; }
@@ -77,15 +75,6 @@ namespace Galromex.Integration.Renrorix.Tests
             {
                 service.Stop();
             }
-        }
-
-        public static int FreePort()
-        {
-            TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            return port;
         }
 
         private static void PointApiAt(int port)
