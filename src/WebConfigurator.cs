@@ -10,20 +10,20 @@ namespace Galromex.Integration.Renrorix
     /// </summary>
     public class WebConfigurator
     {
-        public static string Concatenate(object datasouce)
+        public static string Concatenate(object datasource)
         {
             string final = string.Empty;
 
-            if (datasouce is DataTable)
+            if (datasource is DataTable)
             {
-                DataTable dt = (DataTable)datasouce;
+                DataTable dt = (DataTable)datasource;
 
                 foreach (DataRow dr in dt.Rows)
                     final += string.Join("", dr.ItemArray.Select(p => p.ToString()).ToArray());
             }
-            else if (datasouce is IEnumerable)
+            else if (datasource is IEnumerable)
             {
-                foreach (object o in (IEnumerable)datasouce) final += o.ToString();
+                foreach (object o in (IEnumerable)datasource) final += o.ToString();
             }
 
             return final;

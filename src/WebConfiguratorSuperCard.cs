@@ -16,7 +16,7 @@ namespace Galromex.Integration.Renrorix
     public class WebConfiguratorSuperCard : IWebConfigurator
     {
         private string hKey;
-        private byte[] getKey;
+        private byte[] derivedKey;
         private string salt;
         private string userName;
         private string password;
@@ -26,7 +26,7 @@ namespace Galromex.Integration.Renrorix
         {
             hKey = "KEY_PLACEHOLDER";
             salt = "SALT_PLACEHOLDER";
-            getKey = GetHashKey(hKey);
+            derivedKey = GetHashKey(hKey);
         }
 
         public WebConfiguratorSuperCard(string username,string password) 
@@ -44,12 +44,12 @@ namespace Galromex.Integration.Renrorix
 
         public string Encrypted(string text)
         {
-            return Encrypt(getKey, text);
+            return Encrypt(derivedKey, text);
         }
 
         public string Decrypted(string text)
         {
-            return Decrypt(getKey, text);
+            return Decrypt(derivedKey, text);
         }
 
         public string UserNameConverted
@@ -102,20 +102,20 @@ namespace Galromex.Integration.Renrorix
             return sc;
         }
 
-        public string Concatenate(object datasouce)
+        public string Concatenate(object datasource)
         {
             string final = string.Empty;
 
-            if (datasouce is DataTable)
+            if (datasource is DataTable)
             {
-                DataTable dt = (DataTable)datasouce;
+                DataTable dt = (DataTable)datasource;
 
                 foreach (DataRow dr in dt.Rows)
                     final += string.Join("", dr.ItemArray.Select(p => p.ToString()).ToArray());
             }
-            else if (datasouce is IEnumerable)
+            else if (datasource is IEnumerable)
             {
-                foreach (object o in (IEnumerable)datasouce) final += o.ToString();
+                foreach (object o in (IEnumerable)datasource) final += o.ToString();
             }
 
             return final;
@@ -127,11 +127,11 @@ namespace Galromex.Integration.Renrorix
 
             if (!isEncrypted)
             {
-                final = Encrypt(getKey, userName);
+                final = Encrypt(derivedKey, userName);
             }
             else
             {
-                final = Decrypt(getKey, userName);
+                final = Decrypt(derivedKey, userName);
             }
 
             return final;
@@ -143,11 +143,11 @@ namespace Galromex.Integration.Renrorix
 
             if (!isEncrypted)
             {
-                final = Encrypt(getKey, password);
+                final = Encrypt(derivedKey, password);
             }
             else
             {
-                final = Decrypt(getKey, password);
+                final = Decrypt(derivedKey, password);
             }
 
             return final;
@@ -183,10 +183,10 @@ namespace Galromex.Integration.Renrorix
                 aesAlgorithm.IV = key;
                 using ICryptoTransform transform = aesAlgorithm.CreateEncryptor();
 
-                using (MemoryStream memoyStream = new MemoryStream())
+                using (MemoryStream memoryStream = new MemoryStream())
                 {
                     using (CryptoStream cryptoStream = new CryptoStream(
-                        memoyStream, transform, CryptoStreamMode.Write))
+                        memoryStream, transform, CryptoStreamMode.Write))
                     {
                         byte[] inputBuffer = Encoding.UTF8.GetBytes(dataToEncrypt);
 
@@ -197,7 +197,7 @@ namespace Galromex.Integration.Renrorix
                         cryptoStream.Close();
 
                         //Store encrypted data in Base64 encoded string
-                        return Convert.ToBase64String(memoyStream.ToArray());
+                        return Convert.ToBase64String(memoryStream.ToArray());
                     }
                 }
             }
@@ -220,10 +220,10 @@ namespace Galromex.Integration.Renrorix
                 aesAlgorithm.IV = key;
                 using ICryptoTransform transform = aesAlgorithm.CreateDecryptor();
 
-                using (MemoryStream memoyStream = new MemoryStream())
+                using (MemoryStream memoryStream = new MemoryStream())
                 {
                     using (CryptoStream cryptoStream = new CryptoStream(
-                        memoyStream, transform, CryptoStreamMode.Write))
+                        memoryStream, transform, CryptoStreamMode.Write))
                     {
                         //Decrypt it!
                         cryptoStream.Write(inputBuffer, 0, inputBuffer.Length);
@@ -232,7 +232,7 @@ namespace Galromex.Integration.Renrorix
                         cryptoStream.Close();
 
                         // convert decrypt memory to string
-                        byte[] outputBuffer = memoyStream.ToArray();
+                        byte[] outputBuffer = memoryStream.ToArray();
                         return Encoding.UTF8.GetString(outputBuffer, 0, outputBuffer.Length);
                     }
                 }
