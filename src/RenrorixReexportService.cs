@@ -482,9 +482,9 @@ namespace Galromex.Integration.Renrorix
                         // Instant payments use their own helper and deserialiser, which take no
                         // third argument. The request fields are passed to SystemPaymentReturn one
                         // by one.
-                        InstantPaymentHelperUtil.InstantPaymentHelper.PaymentReturnRequest reqretpyasys = (InstantPaymentHelperUtil.InstantPaymentHelper.PaymentReturnRequest)InstantPaymentHelperUtil.InstantPaymentHelper.DeserializePayload(Payload, TipOperacije);
+                        InstantPaymentHelperUtil.InstantPaymentHelper.PaymentReturnRequest reqretpaysys = (InstantPaymentHelperUtil.InstantPaymentHelper.PaymentReturnRequest)InstantPaymentHelperUtil.InstantPaymentHelper.DeserializePayload(Payload, TipOperacije);
 
-                        InstantPaymentHelperUtil.InstantPaymentHelper.PaymentReturnResponse retpaysys = InstantPaymentHelperUtil.InstantPaymentHelper.SystemPaymentReturn(reqretpyasys.TerminalID, reqretpyasys.MerchantID, reqretpyasys.CashRegisterID, reqretpyasys.TransactionDateTime, reqretpyasys.TransactionID);
+                        InstantPaymentHelperUtil.InstantPaymentHelper.PaymentReturnResponse retpaysys = InstantPaymentHelperUtil.InstantPaymentHelper.SystemPaymentReturn(reqretpaysys.TerminalID, reqretpaysys.MerchantID, reqretpaysys.CashRegisterID, reqretpaysys.TransactionDateTime, reqretpaysys.TransactionID);
 
                         success = retpaysys.IsOK;
                         // This is the same four-status retry rule, but failures are logged with
